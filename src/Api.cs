@@ -13,8 +13,13 @@ namespace PackCheck
         {
             // Copying the event to a local first means a listener removed between the null check
             // and the call can't cause a null invocation.
-            try { var h = ReportReady; if (h != null) h(); }
-            catch (Exception ex) { Plugin.Log.LogWarning("A ReportReady listener failed: " + ex.Message); }
+            var h = ReportReady;
+            if (h == null) return;
+            foreach (Action l in h.GetInvocationList())
+            {
+                try { l(); }
+                catch (Exception ex) { Plugin.Log.LogWarning("A ReportReady listener failed: " + ex.Message); }
+            }
         }
 
         /// <summary>Short human-readable summary of the last join fingerprint (empty if none yet).</summary>

@@ -150,7 +150,7 @@ namespace PackCheck
                 // A plugin counts as own when its GUID has this prefix or its folder is one the
                 // rules mark as own. Own plugins go to category 2 and skip the "patched or
                 // corrupt" note.
-                bool own = guid.StartsWith("examplemaker.", System.StringComparison.OrdinalIgnoreCase) || (folder != null && rules.IsOwnFolder(folder));
+                bool own = guid.StartsWith("talvotor.", System.StringComparison.OrdinalIgnoreCase) || (folder != null && rules.IsOwnFolder(folder));
                 int cat = own ? 2 : 1;
                 string group = ModGroup(p.Path, guid);
                 string display = string.IsNullOrEmpty(p.Name) ? guid : p.Name;
@@ -268,7 +268,7 @@ namespace PackCheck
                 {
                     // When the other side has no own file at all in this folder, the whole folder
                     // is reported once instead of once per file.
-                    bool whole = (a == null) ? !inC.Contains(folder) : !inH.Contains(folder);
+                    bool whole = (a == null) ? !inH.Contains(folder) : !inC.Contains(folder);
                     string whoMissing = (a == null) ? "your" : "their";
                     if (whole)
                     {
