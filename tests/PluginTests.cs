@@ -72,8 +72,9 @@ namespace PackCheck.Tests
             MenuManager menu = new GameObject("MenuManager").AddComponent<MenuManager>();
             Session.Pump(() => Runner.Menu == menu, 1);
             Assert.Same(menu, Runner.Menu);
-            Assert.True(Session.Pump(() => Session.ReadOut("drift-latest.txt").Contains("some.mod.cfg | [General] Lives | 5 -> 9 | 5 | CHANGED")));
-            Assert.Contains("1 config change", Api.DriftSummary[0]);
+            // The report file is written on the worker; the Api summary follows on the main thread.
+            Assert.True(Session.Pump(() => Session.ReadOut("drift-latest.txt").Contains("some.mod.cfg | [General] Lives | 5 -> 9 | 5 | CHANGED")
+                                           && Api.DriftSummary.Length > 0 && Api.DriftSummary[0].Contains("1 config change")));
             File.WriteAllText(cfg, before);
             UnityEngine.Object.Destroy(menu.gameObject);
         }
