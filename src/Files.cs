@@ -25,13 +25,11 @@ namespace PackCheck
         /// </summary>
         internal static void Prune(string dir, string prefix, string suffix, int keep, string alsoKeep)
         {
-            if (!Directory.Exists(dir)) return;
             string latest = prefix + "latest" + suffix;
             var old = new DirectoryInfo(dir).GetFiles(prefix + "*" + suffix)
-                .Where(f => f.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && f.Name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)
-                            && !Util.Ci.Equals(f.Name, latest) && !Util.Ci.Equals(f.Name, alsoKeep))
+                .Where(f => !Util.Ci.Equals(f.Name, latest) && !Util.Ci.Equals(f.Name, alsoKeep))
                 .OrderByDescending(f => f.LastWriteTimeUtc).ThenByDescending(f => f.Name, StringComparer.Ordinal)
-                .Skip(Math.Max(0, keep));
+                .Skip(keep);
             // A file that can't be deleted now is tried again on the next prune.
             foreach (var f in old) { try { f.Delete(); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
         }

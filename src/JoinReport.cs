@@ -134,13 +134,7 @@ namespace PackCheck
                 sb.Append("Some hashes were still pending on ").Append(HostPending && ClientPending ? "both sides" : HostPending ? "your side" : "their side")
                   .Append("; press ").Append(Input.RerunKey).Append(" to re-run the check.\n");
             sb.Append("\n== Join fingerprint (stage 0)\n").Append(Input.Stage0).Append('\n');
-            sb.Append("\n== NetSyncGuard during this join\n");
-            if (Input.NetSyncGuard.Count == 0) sb.Append("No repairs logged.\n");
-            else
-            {
-                sb.Append("NetSyncGuard repaired ").Append(Input.NetSyncGuard.Count).Append(" object(s):\n");
-                foreach (string l in Input.NetSyncGuard) sb.Append("  ").Append(l).Append('\n');
-            }
+            Net.AppendRepairs(sb, Input.NetSyncGuard);
             sb.Append("\n== Timing\n").Append(Input.Timing).Append('\n');
             return sb.ToString();
         }

@@ -612,7 +612,17 @@ namespace PackCheck
             sb.Append("Client: ").Append(name).Append(" (client id ").Append(s.ClientId).Append(")\n");
             sb.Append("Result: NOT COMPARED. ").Append(why).Append('\n');
             sb.Append("\n== Join fingerprint (stage 0)\n").Append(Stage0Text(s)).Append('\n');
-            List<string> nsg = LogWatch.Since(s.NsgIndex);
+            AppendRepairs(sb, LogWatch.Since(s.NsgIndex));
+            sb.Append("\nFor more, check BepInEx/LogOutput.log on both PCs around this time.\n");
+            string text = sb.ToString();
+            int keep = Plugin.KeepFiles.Value;
+            // The text is built on the main thread; only the file writes run in the worker.
+            Worker.Enqueue("join: failed report", () => WriteJoinFiles(name, text, keep));
+        }
+
+        // The NetSyncGuard section of a join report, failed or full.
+        internal static void AppendRepairs(StringBuilder sb, List<string> nsg)
+        {
             sb.Append("\n== NetSyncGuard during this join\n");
             if (nsg.Count == 0) sb.Append("No repairs logged.\n");
             else
@@ -620,11 +630,6 @@ namespace PackCheck
                 sb.Append("NetSyncGuard repaired ").Append(nsg.Count).Append(" object(s):\n");
                 foreach (string l in nsg) sb.Append("  ").Append(l).Append('\n');
             }
-            sb.Append("\nFor more, check BepInEx/LogOutput.log on both PCs around this time.\n");
-            string text = sb.ToString();
-            int keep = Plugin.KeepFiles.Value;
-            // The text is built on the main thread; only the file writes run in the worker.
-            Worker.Enqueue("join: failed report", () => WriteJoinFiles(name, text, keep));
         }
 
         private static string Stage0Text(HostSession s)
