@@ -18,8 +18,8 @@ namespace PackCheck
         public List<string> NetSyncGuard = new List<string>();
         public DateTime Time;
         public bool DetailReceived;
-        public Dictionary<string, CfgFile> HostDetail = new Dictionary<string, CfgFile>(StringComparer.OrdinalIgnoreCase);
-        public Dictionary<string, CfgFile> ClientDetail = new Dictionary<string, CfgFile>(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, CfgFile> HostDetail = new Dictionary<string, CfgFile>(Util.Ci);
+        public Dictionary<string, CfgFile> ClientDetail = new Dictionary<string, CfgFile>(Util.Ci);
     }
 
     /// <summary>
@@ -77,7 +77,7 @@ namespace PackCheck
                 return l.ToArray();
             }
             l.Add("Packs differ from " + Input.ClientName + ": " + Counts() + pending + ".");
-            var groups = Items.Where(i => i.Level == Level.Mismatch).GroupBy(i => i.Group, StringComparer.OrdinalIgnoreCase)
+            var groups = Items.Where(i => i.Level == Level.Mismatch).GroupBy(i => i.Group, Util.Ci)
                 .Select(g => new { First = g.OrderBy(i => i.Prio).First(), More = g.Count() - 1 })
                 .OrderBy(g => g.First.Cat).ThenBy(g => g.First.Prio).ToList();
             foreach (var g in groups.Take(Math.Max(0, lines)))
@@ -111,7 +111,7 @@ namespace PackCheck
                 foreach (var cat in mismatches.GroupBy(i => i.Cat).OrderBy(g => g.Key))
                 {
                     sb.Append("\n-- ").Append(cat.Key >= 0 && cat.Key < CatNames.Length ? CatNames[cat.Key] : "Other").Append('\n');
-                    foreach (var grp in cat.GroupBy(i => i.GroupName, StringComparer.OrdinalIgnoreCase).OrderBy(g => g.Min(i => i.Prio)).ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
+                    foreach (var grp in cat.GroupBy(i => i.GroupName, Util.Ci).OrderBy(g => g.Min(i => i.Prio)).ThenBy(g => g.Key, Util.Ci))
                     {
                         sb.Append(grp.Key).Append(":\n");
                         foreach (DiffItem i in grp.OrderBy(i => i.Prio)) sb.Append("  ").Append(i.Full).Append('\n');
