@@ -277,7 +277,7 @@ namespace PackCheck
         // ----------------------------------------------------------------- hash
 
         /// <summary>Type-aware hash of a BepInEx file: `section \x01 key \x01 norm(value)` per line,
-        /// ignored keys excluded, lines sorted (case-insensitive) and CRLF free, so editor reordering and
+        /// ignored keys excluded, lines sorted (case-insensitive, ties by exact text) and CRLF free, so editor reordering and
         /// newline style don't change the hash. `orphan` lines are kept as written.</summary>
         internal static string FileHash(CfgFile file, Rules rules)
         {
@@ -291,7 +291,7 @@ namespace PackCheck
             }
             // Sorting makes key order in the file irrelevant. Duplicate keys each add a line, so
             // they still change the hash.
-            lines.Sort(StringComparer.OrdinalIgnoreCase);
+            lines.Sort((x, y) => { int c = StringComparer.OrdinalIgnoreCase.Compare(x, y); return c != 0 ? c : string.CompareOrdinal(x, y); });
             var sb = new StringBuilder();
             foreach (var l in lines) sb.Append(l).Append('\n');
             return Hashing.Sha256Hex(sb.ToString());

@@ -174,9 +174,9 @@ namespace PackCheck
                 long bytes = 0;
                 foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
                 {
-                    // The test matches anywhere in the full path, so any folder or file name that
-                    // contains "backup" is excluded.
-                    bool skip = f.IndexOf("backup", StringComparison.OrdinalIgnoreCase) >= 0; // backup/timestamped copy dirs
+                    // The test matches anywhere in the path below the plugins folder, so any folder
+                    // or file name there that contains "backup" is excluded.
+                    bool skip = Util.Rel(p.PluginsDir, f).IndexOf("backup", StringComparison.OrdinalIgnoreCase) >= 0; // backup/timestamped copy dirs
                     foreach (var e in SkipExtensions) if (f.EndsWith(e, StringComparison.OrdinalIgnoreCase)) skip = true;
                     if (skip) continue;
                     long size = 0; try { size = new FileInfo(f).Length; } catch { }

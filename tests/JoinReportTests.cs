@@ -37,8 +37,10 @@ namespace PackCheck.Tests
         [Fact]
         public void DifferingFoldersNameEachDifferenceAndEqualFoldersMatch()
         {
-            string root = TestGame.NewDir();
+            // A "backup" above the plugins folder skips none of the files below it.
+            string root = Path.Combine(TestGame.NewDir(), "Backups");
             string host = TestGame.Create(Path.Combine(root, "host"), "1"), friend = TestGame.Create(Path.Combine(root, "friend"), "2");
+            Assert.Contains(Build(host).Manifest.Listings, l => l.Folder == "PackB");
 
             JoinReport r = JoinDiff.Compare(Input(host, friend));
             Assert.False(r.Matches);
