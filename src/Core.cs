@@ -135,7 +135,7 @@ namespace PackCheck
             // A copy, so later changes to Plugins can't reach the worker.
             var plugins = Plugins != null ? new List<LoadedPlugin>(Plugins) : new List<LoadedPlugin>();
             var game = MainThreadGame();
-            var header = new Dictionary<string, string> { {"protocol", 1.ToString()}, {"version", "1.0.3"}, {"profile", paths.ProfileName} };
+            var header = new Dictionary<string, string> { {"protocol", Plugin.ProtocolVersion.ToString()}, {"version", Plugin.Version}, {"profile", paths.ProfileName} };
             return delegate
             {
                 // InitialDone is read when the closure runs, not when it was prepared. Before the

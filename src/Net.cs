@@ -19,12 +19,6 @@ namespace PackCheck
         internal const string VerdictMsg = "talvotor.packcheck.verdict";
         private const float DetailTimeout = 30f;
         private const float NoClientAnnounceSeconds = 5f;
-        private const string Version = "1.0.3";
-
-        private const byte TagHello = 1;
-        private const byte TagRequest = 2;
-        private const byte TagDetail = 3;
-        private const byte TagVerdict = 4;
 
         private static readonly Reassembler Re = new Reassembler();
         private static readonly System.Random Rng = new System.Random();
@@ -107,10 +101,10 @@ namespace PackCheck
             // Handlers are registered once per messaging manager.
             if (cmm == null || cmm == _registeredOn) return;
             _registeredOn = cmm;
-            cmm.RegisterNamedMessageHandler(HelloMsg, (s, r) => Receive(TagHello, s, r));
-            cmm.RegisterNamedMessageHandler(RequestMsg, (s, r) => Receive(TagRequest, s, r));
-            cmm.RegisterNamedMessageHandler(DetailMsg, (s, r) => Receive(TagDetail, s, r));
-            cmm.RegisterNamedMessageHandler(VerdictMsg, (s, r) => Receive(TagVerdict, s, r));
+            cmm.RegisterNamedMessageHandler(HelloMsg, (s, r) => Receive(Protocol.Hello, s, r));
+            cmm.RegisterNamedMessageHandler(RequestMsg, (s, r) => Receive(Protocol.Request, s, r));
+            cmm.RegisterNamedMessageHandler(DetailMsg, (s, r) => Receive(Protocol.Detail, s, r));
+            cmm.RegisterNamedMessageHandler(VerdictMsg, (s, r) => Receive(Protocol.Verdict, s, r));
             Plugin.Log.LogInfo("Join check messages registered (" +
                                (nm.IsServer ? "host" : "client") + ").");
         }
@@ -224,7 +218,7 @@ namespace PackCheck
                 res.Manifest.Header["wantsVerdict"] = wants ? "1" : "0";
                 string text = res.Manifest.Serialize(false);
                 byte[] raw = Protocol.Encode(text, out bool gz);
-                List<byte[]> chunks = Protocol.Split(TagHello, gz, session, raw, chunk);
+                List<byte[]> chunks = Protocol.Split(Protocol.Hello, gz, session, raw, chunk);
                 Worker.ToMain(() =>
                 {
                     if (session != _clientSession) return; // a new join attempt started meanwhile
@@ -283,7 +277,7 @@ namespace PackCheck
                 if (nm == null || !Plugin.CheckOnJoin.Value) return;
                 // Hello and detail only travel client to host, request and verdict only host to
                 // client; anything else, including the host's own messages, is ignored.
-                bool toHost = type == TagHello || type == TagDetail;
+                bool toHost = type == Protocol.Hello || type == Protocol.Detail;
                 if (toHost)
                 {
                     if (!nm.IsServer || sender == NetworkManager.ServerClientId || sender == nm.LocalClientId) return;
@@ -312,10 +306,10 @@ namespace PackCheck
 
                 switch (type)
                 {
-                    case TagHello: OnHello(msg); break;
-                    case TagRequest: OnRequest(msg); break;
-                    case TagDetail: OnDetail(msg); break;
-                    case TagVerdict: OnVerdict(msg); break;
+                    case Protocol.Hello: OnHello(msg); break;
+                    case Protocol.Request: OnRequest(msg); break;
+                    case Protocol.Detail: OnDetail(msg); break;
+                    case Protocol.Verdict: OnVerdict(msg); break;
                 }
             }
             catch (Exception e)
@@ -359,9 +353,9 @@ namespace PackCheck
             {
                 string text = Protocol.Decode(msg.Payload, msg.Gzip);
                 Manifest client = Manifest.Parse(text);
-                // A protocol version other than 1 is recorded in the client header so the report
+                // A protocol version other than ours is recorded in the client header so the report
                 // shows it.
-                if (msg.ProtocolVersion != 1) client.Header["protocol"] = msg.ProtocolVersion.ToString();
+                if (msg.ProtocolVersion != Protocol.Version) client.Header["protocol"] = msg.ProtocolVersion.ToString();
                 Scanner.BuildResult host = hostJob();
                 List<string> request = JoinDiff.ConfigsToRequest(host.Manifest, client, rules);
 
@@ -397,7 +391,7 @@ namespace PackCheck
             // Request format: one "Q" line per config file wanted; an "A" line instead asks for a
             // fresh manifest.
             foreach (string f in request) sb.Append(Util.Line("Q", f)).Append('\n');
-            Send(RequestMsg, TagRequest, id, session, sb.ToString(), ref s.BytesOut);
+            Send(RequestMsg, Protocol.Request, id, session, sb.ToString(), ref s.BytesOut);
             s.Requested = request.Count;
             s.State = HState.WaitingDetail;
             s.RequestAt = Time.realtimeSinceStartup;
@@ -441,7 +435,7 @@ namespace PackCheck
                 List<CfgFile> parsed = Scanner.ScanConfigs(paths.ConfigDir, rules, files);
                 string text = Manifest.BuildDetail(parsed, cap, out omitted);
                 byte[] raw = Protocol.Encode(text, out bool gz);
-                List<byte[]> chunks = Protocol.Split(TagDetail, gz, session, raw, chunk);
+                List<byte[]> chunks = Protocol.Split(Protocol.Detail, gz, session, raw, chunk);
                 Worker.ToMain(() =>
                 {
                     if (session != _clientSession) return;
@@ -506,7 +500,7 @@ namespace PackCheck
                 Stage0 = Stage0Text(s),
                 NetSyncGuard = LogWatch.Since(s.NsgIndex),
                 RerunKey = Plugin.ReportKey.Value,
-                HostVersion = Version,
+                HostVersion = Plugin.Version,
                 Time = DateTime.Now,
                 DetailReceived = detail != null
             };
@@ -569,7 +563,7 @@ namespace PackCheck
             // with the session the report was built for.
             if (wants && Hosted.TryGetValue(id, out HostSession s))
             {
-                Send(VerdictMsg, TagVerdict, id, session,
+                Send(VerdictMsg, Protocol.Verdict, id, session,
                      "(as seen by the host: \"you\" = host, \"them\" = you)\n" + string.Join("\n", summary), ref s.BytesOut);
             }
         }
@@ -607,7 +601,7 @@ namespace PackCheck
         {
             string name = NameOf(s.ClientId);
             StringBuilder sb = new StringBuilder();
-            sb.Append("PackCheck ").Append(Version).Append(" join report, ")
+            sb.Append("PackCheck ").Append(Plugin.Version).Append(" join report, ")
               .Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")).Append(" (local time)\n");
             sb.Append("Client: ").Append(name).Append(" (client id ").Append(s.ClientId).Append(")\n");
             sb.Append("Result: NOT COMPARED. ").Append(why).Append('\n');
@@ -820,7 +814,7 @@ namespace PackCheck
                         Runner.Chat("Re-running the check with " + NameOf(s.ClientId) + "...");
                         // "A" asks the client for a fresh manifest; the session id stays the same,
                         // so the client still accepts the request.
-                        Send(RequestMsg, TagRequest, s.ClientId, s.SessionId, "A\n", ref s.BytesOut);
+                        Send(RequestMsg, Protocol.Request, s.ClientId, s.SessionId, "A\n", ref s.BytesOut);
                         // Back to WaitingHello with ConnectedAt reset, so the hello timeout counts
                         // from this re-run.
                         s.State = HState.WaitingHello;
