@@ -70,8 +70,8 @@ namespace PackCheck
         public string MenuLine()
         {
             // The mod count covers every ModChanges line, additions and removals included.
-            int mm = Changes;
-            return "PackCheck: " + mm + " config change" + (mm == 1 ? "" : "s") + " since baseline, "
+            int changes = Changes;
+            return "PackCheck: " + changes + " config change" + (changes == 1 ? "" : "s") + " since baseline, "
                 + Resets + " look reset" + (ModChanges.Count > 0 ? ", " + ModChanges.Count + " mod update" + (ModChanges.Count == 1 ? "" : "s") : "");
         }
 
@@ -270,7 +270,7 @@ namespace PackCheck
             Dictionary<string, CfgEntry> newById = ById(newF);
             Dictionary<string, CfgEntry> oldById = ById(oldF);
             List<CfgEntry> removedActive = new List<CfgEntry>(), addedActive = new List<CfgEntry>();
-            int defaults = 0, resets = 0;
+            int customised = 0, resets = 0;
             List<DriftItem> diffs = new List<DriftItem>();
 
             foreach (CfgEntry o in oldF.Entries)
@@ -285,7 +285,7 @@ namespace PackCheck
                 // Counted for every customised active key at Mismatch level, changed or not, so
                 // the FILE REGENERATED ratio is resets over all customised settings.
                 bool wasCustom = !o.Orphan && o.HasDefault && !o.IsDefault;
-                if (wasCustom && lvl == Level.Mismatch) defaults++;
+                if (wasCustom && lvl == Level.Mismatch) customised++;
 
                 // A key that vanished or became orphaned is a removal candidate only if it was
                 // active in the baseline; an already-orphaned key that disappears is dropped
@@ -346,8 +346,8 @@ namespace PackCheck
 
             // --- the file looks like it was seeded out of defaults this run ---
             // at least 2 customised settings, and at least half of them back at default
-            if (defaults >= 2 && resets * 2 >= defaults)
-                r.Items.Add(new DriftItem { Flag = "FILE REGENERATED", Prio = 1, File = path, Group = grp, Note = resets + " of " + defaults + " changed settings back at default" });
+            if (customised >= 2 && resets * 2 >= customised)
+                r.Items.Add(new DriftItem { Flag = "FILE REGENERATED", Prio = 1, File = path, Group = grp, Note = resets + " of " + customised + " changed settings back at default" });
 
             r.Items.AddRange(diffs);
         }
@@ -370,17 +370,17 @@ namespace PackCheck
             // part "com".
             string folder = slash > 0 ? path.Substring(0, path.IndexOf('/')) : null;
             string file = slash >= 0 ? path.Substring(slash + 1) : path;
-            int dot2 = file.LastIndexOf('.');
-            string stem = dot2 > 0 ? file.Substring(0, dot2) : file;
+            int dot = file.LastIndexOf('.');
+            string stem = dot > 0 ? file.Substring(0, dot) : file;
             int fs = stem.IndexOf('.');
-            string firstSection = fs > 0 ? stem.Substring(0, fs) : stem;
+            string firstPart = fs > 0 ? stem.Substring(0, fs) : stem;
 
             // most specific first
             List<string> candidates = new List<string>();
             if (f != null && !string.IsNullOrEmpty(f.OwnerName)) candidates.Add(f.OwnerName);
             candidates.Add(stem);
             if (folder != null) candidates.Add(folder);
-            candidates.Add(firstSection);
+            candidates.Add(firstPart);
 
             foreach (string c in candidates)
             {

@@ -471,7 +471,7 @@ namespace PackCheck
                 if (a == null || b == null)
                 {
                     string whoMissing = (a == null) ? "your" : "their";
-                    Add(r, lvl, 3, group, path, 20, label + " missing on " + whoMissing + " side", Util.Line2(path, "[" + e.Section + "] " + e.Key, (a == null) ? "(missing)" : a.Value, (b == null) ? "(missing)" : b.Value, e.Default ?? "", "key missing on " + whoMissing + " side" + (why != null ? "; " + why : "")));
+                    Add(r, lvl, 3, group, path, 20, label + " missing on " + whoMissing + " side", Util.PipedLine(path, "[" + e.Section + "] " + e.Key, (a == null) ? "(missing)" : a.Value, (b == null) ? "(missing)" : b.Value, e.Default ?? "", "key missing on " + whoMissing + " side" + (why != null ? "; " + why : "")));
                     continue;
                 }
                 if (CfgParser.SameValue(a, b)) continue;
@@ -484,7 +484,7 @@ namespace PackCheck
                 if (a.Orphan || b.Orphan) notes.Add("orphaned on " + ((a.Orphan && b.Orphan) ? "both sides" : (a.Orphan ? "your side" : "their side")));
                 if (why != null) notes.Add(why);
                 // The default is the host's, then the client's, then "".
-                Add(r, lvl, 3, group, path, 10, label + " " + Util.Plain(a.Value, 20) + " vs " + Util.Plain(b.Value, 20), Util.Line2(path, "[" + a.Section + "] " + a.Key, a.Value, b.Value, a.Default ?? b.Default ?? "", string.Join("; ", notes.ToArray())));
+                Add(r, lvl, 3, group, path, 10, label + " " + Util.Plain(a.Value, 20) + " vs " + Util.Plain(b.Value, 20), Util.PipedLine(path, "[" + a.Section + "] " + a.Key, a.Value, b.Value, a.Default ?? b.Default ?? "", string.Join("; ", notes.ToArray())));
             }
         }
 

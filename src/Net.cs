@@ -29,7 +29,7 @@ namespace PackCheck
             public float Time;
             public bool SteamMode;
             public bool HasPc;
-            public int NsgIndex;      // NetworkManager log index at the time (repairs since = during this join)
+            public int NsgIndex;      // LogWatch.Count at the time (repairs since = during this join)
             public string Fingerprint = "";
             public string SteamId = "";
             public string Result = "";

@@ -30,7 +30,7 @@ namespace PackCheck
 
 		int _netErrors;
 		int _uiErrors;
-		float _nextNet;
+		float _nextLobbyChat;
 
 		void Update()
 		{
@@ -73,8 +73,8 @@ namespace PackCheck
 		// Retries the pending lobby chat line once a second until it is sent.
 		void LobbyChat(float now)
 		{
-			if (Core.PendingLobbyChat == null || now < _nextNet) return;
-			_nextNet = now + 1f;
+			if (Core.PendingLobbyChat == null || now < _nextLobbyChat) return;
+			_nextLobbyChat = now + 1f;
 			// Kept when Chat returns false, so it is retried a second later.
 			if (Chat(Core.PendingLobbyChat)) Core.PendingLobbyChat = null;
 		}

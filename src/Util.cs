@@ -78,7 +78,7 @@ namespace PackCheck
         }
 
         // Same, with " | " separators.
-        internal static string Line2(params string[] parts)
+        internal static string PipedLine(params string[] parts)
         {
             // Only backslash, tab, CR and newline are escaped. A " | " inside a part is left as
             // is.
