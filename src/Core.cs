@@ -46,7 +46,7 @@ namespace PackCheck
         {
             // Unity's Time has to be read on the main thread, so this is captured, along with
             // paths and rules, before the job is queued.
-            StartedAt = UnityEngine.Time.realtimeSinceStartup;
+            StartedAt = Time.realtimeSinceStartup;
             var paths = Plugin.ScanPaths;
             var rules = Plugin.Rules;
             Worker.Enqueue("first hash pass", delegate
@@ -412,7 +412,7 @@ namespace PackCheck
         {
             // New lines are appended, and the 20 second timer restarts for the whole text.
             MenuInfoLine = string.IsNullOrEmpty(MenuInfoLine) ? line : MenuInfoLine + "\n" + line;
-            MenuInfoUntil = UnityEngine.Time.realtimeSinceStartup + 20f;
+            MenuInfoUntil = Time.realtimeSinceStartup + 20f;
         }
     }
 }

@@ -58,7 +58,7 @@ namespace PackCheck
         public string PopupText(string fileRel)
         {
             List<string> files = Counted.Where(i => (i.Flag == "LIKELY RESET" || i.Flag == "FILE REGENERATED")).Select(i => i.File).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            List<string> owners = files.Select(f => Owner(f)).Distinct(StringComparer.OrdinalIgnoreCase).ToList<string>();
+            List<string> owners = files.Select(f => Owner(f)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             // At most three owner names, then ", ..." when more exist.
             string who = string.Join(", ", owners.Take(3).ToArray()) + (owners.Count > 3 ? ", ..." : "");
             int n = Resets;

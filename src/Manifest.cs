@@ -94,14 +94,13 @@ namespace PackCheck
             var sb = new StringBuilder();
             omitted = new List<string>();
             var list = new List<CfgFile>(files);
-            int omitCapacity = capBytes;
             foreach (var f in list)
             {
                 var one = new StringBuilder(); AppendDetail(one, f);
                 // Reserves 80 per file plus one for the trailer. With capBytes 10000 and 10 files,
                 // the limit is 9120. A file that does not fit is skipped, but smaller files after
                 // it can still be added.
-                if (sb.Length + one.Length > omitCapacity - (80 * (list.Count + 1))) { omitted.Add(f.Path); continue; }
+                if (sb.Length + one.Length > capBytes - (80 * (list.Count + 1))) { omitted.Add(f.Path); continue; }
                 sb.Append(one);
             }
             if (omitted.Count > 0)

@@ -361,7 +361,7 @@ namespace PackCheck
 
                 // The saved manifest file is named after the sanitized player name; a write
                 // failure only warns.
-                try { System.IO.Directory.CreateDirectory(Plugin.OutDir); File.WriteAllText(Path.Combine(Plugin.OutDir, "friend-manifest-" + tag + ".txt"), text); }
+                try { Directory.CreateDirectory(Plugin.OutDir); File.WriteAllText(Path.Combine(Plugin.OutDir, "friend-manifest-" + tag + ".txt"), text); }
                 catch (Exception e) { Worker.Warn("Couldn't save the friend's manifest: " + e.Message); }
 
                 Worker.ToMain(() => AfterHello(id, session, client, host, request));
@@ -585,7 +585,7 @@ namespace PackCheck
         {
             try
             {
-                System.IO.Directory.CreateDirectory(Plugin.OutDir);
+                Directory.CreateDirectory(Plugin.OutDir);
                 string stamped = "join-" + Util.Stamp(DateTime.Now) + "-" + Util.SafeName(name) + ".txt";
                 File.WriteAllText(Path.Combine(Plugin.OutDir, stamped), text);
                 Files.WriteAtomic(Path.Combine(Plugin.OutDir, "join-latest.txt"), text);

@@ -110,9 +110,7 @@ namespace PackCheck
                     try
                     {
                         RebuildRules();
-                        // The cast makes this a reference comparison against the one
-                        // TakeBaselineNow entry.
-                        if (e != null && e.ChangedSetting == (ConfigEntryBase)TakeBaselineNow && TakeBaselineNow.Value)
+                        if (e != null && e.ChangedSetting == TakeBaselineNow && TakeBaselineNow.Value)
                         {
                             // Cleared before the baseline is taken, so it acts as a one-shot
                             // button. The assignment raises SettingChanged again, but that pass

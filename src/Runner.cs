@@ -224,10 +224,10 @@ namespace PackCheck
 			if (string.IsNullOrEmpty(Core.MenuInfoLine)) return;
 			// An expired line is cleared even with no menu. With no menu but time left, it is kept
 			// and just not drawn.
-			if (UnityEngine.Time.realtimeSinceStartup > Core.MenuInfoUntil
+			if (Time.realtimeSinceStartup > Core.MenuInfoUntil
 				|| Menu == null)
 			{
-				if (UnityEngine.Time.realtimeSinceStartup > Core.MenuInfoUntil)
+				if (Time.realtimeSinceStartup > Core.MenuInfoUntil)
 					Core.MenuInfoLine = null;
 				return;
 			}
@@ -235,12 +235,12 @@ namespace PackCheck
 			if (_style == null)
 			{
 				_style = new GUIStyle(GUI.skin.label) { fontSize = 14, wordWrap = true };
-				_style.normal.textColor = new UnityEngine.Color(1f, 0.85f, 0.4f, 1f);
+				_style.normal.textColor = new Color(1f, 0.85f, 0.4f, 1f);
 			}
 			// At most 900 px wide, placed 10 px from the bottom-left corner.
-			float w = Mathf.Min(900f, UnityEngine.Screen.width - 20f);
-			float h = _style.CalcHeight(new UnityEngine.GUIContent(Core.MenuInfoLine), w);
-			GUI.Label(new UnityEngine.Rect(10f, UnityEngine.Screen.height - h - 10f, w, h), Core.MenuInfoLine, _style);
+			float w = Mathf.Min(900f, Screen.width - 20f);
+			float h = _style.CalcHeight(new GUIContent(Core.MenuInfoLine), w);
+			GUI.Label(new Rect(10f, Screen.height - h - 10f, w, h), Core.MenuInfoLine, _style);
 		}
 
 		GUIStyle _style;
