@@ -203,29 +203,29 @@ namespace PackCheck
             WarnIfSteamCopy = Config.Bind("Game", "WarnIfSteamCopy", false,
                 "Show an info line in the main menu when running the Steam copy instead of the frozen one. Needs FrozenGamePath.");
 
-            OwnModFolders = Config.Bind("Hashing", "OwnModFolders", "",
+            OwnModFolders = Config.Bind("Hashing", "OwnModFolders", PackCheck.Rules.DefOwnModFolders,
                 "Extra plugins/ folders whose every file is hashed and compared (comma-separated folder names). Folders of plugins whose GUID starts with talvotor. are added automatically.");
-            OwnModSkipFiles = Config.Bind("Hashing", "OwnModSkipFiles", "*.bak, *.old, *.pdb, *backup*, *DefinitelyNotCheats/settings.json",
+            OwnModSkipFiles = Config.Bind("Hashing", "OwnModSkipFiles", PackCheck.Rules.DefOwnModSkipFiles,
                 "Files in those mod folders that are never compared (backups, per-player settings). Name patterns, or Folder/name (* doesn't cross /).");
 
             IgnoreConfigs = Config.Bind("Ignore", "IgnoreConfigs",
-                "BepInEx.cfg, ainavt.lc.lethalconfig.cfg, com.rune580.LethalCompanyInputUtils.cfg, controls/**, talvotor.perfwatcher.cfg, talvotor.packcheck.cfg, talvotor.menuscrollfix.cfg, EliteMasterEric-Coroner/*.xml, MoreSuitsConfig/README.txt",
+                PackCheck.Rules.DefIgnoreConfigs,
                 "Config files never compared (per-player or per-machine). Globs relative to BepInEx/config; ** matches subfolders.");
             InfoConfigs = Config.Bind("Ignore", "InfoConfigs",
-                "LethalPerformance.cfg, com.fumiko.CullFactory.cfg, soundpack.LethalResonance.cfg, AntlerShed.EnemySkinRegistry/config.json, antlershed.lethalcompany.enemyskinregistry.cfg, AutoHookGenPatcher.cfg, HookGenPatcher.cfg, FixPluginTypesSerialization.cfg, MonkeyInjectionLibrary.cfg",
+                PackCheck.Rules.DefInfoConfigs,
                 "Config files whose differences are shown but not counted (client-side visuals/audio/loader settings).");
             // An entry is either a whole file or file|section|key.
             HostSyncedConfigs = Config.Bind("Ignore", "HostSyncedConfigs",
-                "talvotor.SimpleTeamLives.cfg, com.malco.lethalcompany.moreshipupgrades.cfg, talvotor.moonrotation.cfg|General|RotateEvery, talvotor.moonrotation.cfg|General|PercentShown",
+                PackCheck.Rules.DefHostSynced,
                 "Differences shown as \"host's value applies\" (not counted). Entries are file or file|section|key.");
             IgnoreKeys = Config.Bind("Ignore", "IgnoreKeys",
-                "talvotor.moonrotation.cfg|Info|MoonsInRange, FixPluginTypesSerialization.cfg|*|LastDownloadedGUID, nomnomab.rollinggiant.cfg|*|__version",
+                PackCheck.Rules.DefIgnoreKeys,
                 "file|section|key patterns (* wildcards) never compared. Keys whose description says Read-only are also skipped.");
             InfoKeyPatterns = Config.Bind("Ignore", "InfoKeyPatterns",
-                "*Volume*, *Keybind*, *Sensitivity*, *Key, MenuMusicVolume, AlwaysShowNews",
+                PackCheck.Rules.DefInfoKeyPatterns,
                 "Key-name patterns treated as per-player preferences (shown, not counted).");
             AllowedExtraPlugins = Config.Bind("Ignore", "AllowedExtraPlugins",
-                "talvotor.oddsdump, talvotor.definitelynotcheats",
+                PackCheck.Rules.DefAllowedExtra,
                 "Plugin GUIDs allowed on one side only. If both sides have one and they differ, that still counts.");
         }
 
