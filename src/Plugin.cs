@@ -197,9 +197,9 @@ namespace PackCheck
             FrozenGamePath = Config.Bind("Game", "FrozenGamePath", "",
                 "Folder of a separate, frozen game copy you launch instead of the Steam one (optional). Blank = no frozen copy; the Steam-copy menu line is off.");
             ExpectedBuildGuid = Config.Bind("Game", "ExpectedBuildGuid", "",
-                "Unity build GUID (boot.config) the game files should have, e.g. 2ef0cde3b693468cbb8621cc6980bb67 for v81. Main-menu pop-up when they don't match. Blank = don't check.");
+                "Unity build GUID (boot.config) the game files should have, e.g. " + V81BuildGuid + " for v81. Main-menu pop-up when they don't match. Blank = don't check.");
             ExpectedAssemblySha256 = Config.Bind("Game", "ExpectedAssemblySha256", "",
-                "SHA-256 the game's Assembly-CSharp.dll should have, e.g. 5f7db5538b78dc408845a3002907619785ac9f9c6b6059d13dc9a602d9b65731 for v81. Main-menu pop-up when it doesn't match. Blank = don't check.");
+                "SHA-256 the game's Assembly-CSharp.dll should have, e.g. " + V81AssemblySha256 + " for v81. Main-menu pop-up when it doesn't match. Blank = don't check.");
             WarnIfSteamCopy = Config.Bind("Game", "WarnIfSteamCopy", false,
                 "Show an info line in the main menu when running the Steam copy instead of the frozen one. Needs FrozenGamePath.");
 
